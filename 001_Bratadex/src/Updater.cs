@@ -18,8 +18,10 @@ internal static class Updater
         // The 15-second token bounds the headers and every body read below, so the shared
         // three-minute client timeout never applies to the check.
         using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(15));
+        // BRATADEX_UPDATES points the check at another update service, such as a stand-in on this
+        // machine.
         using var r = await (transport ?? Http).GetAsync(
-            "https://service.example/api/updates/windows",
+            (Environment.GetEnvironmentVariable("BRATADEX_UPDATES") ?? "https://service.example") + "/api/updates/windows",
             HttpCompletionOption.ResponseHeadersRead,
             timeout.Token);
         r.EnsureSuccessStatusCode();
@@ -96,7 +98,7 @@ internal static class Updater
 
             var stream = await r.Content.ReadAsStreamAsync(timeout.Token);
             try {
-                await using var file = new FileStream(
+                using var file = new FileStream(
                     path,
                     FileMode.CreateNew,
                     FileAccess.Write,

@@ -15,13 +15,13 @@ public sealed class Api:IDisposable
  public async Task<T> Call<T>(object payload,string? token=null)
  {
   using var timeout=new CancellationTokenSource(TimeSpan.FromSeconds(15));
-  using var request=new HttpRequestMessage(HttpMethod.Post,"https://portal.example/api/desktop"){Content=JsonContent.Create(payload,options:Product.Json)};
+  using var request=new HttpRequestMessage(HttpMethod.Post,Product.Origin+"/api/desktop"){Content=JsonContent.Create(payload,options:Product.Json)};
   if(token is not null)request.Headers.Authorization=new AuthenticationHeaderValue("Bearer",token);
   using var response=await http.SendAsync(request,HttpCompletionOption.ResponseHeadersRead,timeout.Token);
   // Redirects are not followed, so any 3xx is reported as restricted access rather than being read
   // as a reply.
   if((int)response.StatusCode is >=300 and <400)throw new ClientException("SITE_ACCESS_RESTRICTED");
-  await using var stream=await response.Content.ReadAsStreamAsync(timeout.Token);
+  using var stream=await response.Content.ReadAsStreamAsync(timeout.Token);
   // Body is read in 4096-byte chunks and capped at 131072 bytes (128 KiB), even when the server
   // streams more.
   using var memory=new MemoryStream();var buffer=new byte[4096];while(true){var count=await stream.ReadAsync(buffer,timeout.Token);if(count==0)break;if(memory.Length+count>131072)throw new ClientException("INVALID_RESPONSE");memory.Write(buffer,0,count);}
@@ -83,7 +83,7 @@ public static class UpdatePolicy
  {
   // Metadata is checked before the versions are compared; Size must be between 100000 and
   // 200000000 bytes.
-  if(r.Url!="https://portal.example/api/download/windows" || r.Size is<100000 or>200000000 || !Regex.IsMatch(r.Sha256??"","^[a-f0-9]{64}$"))throw new InvalidDataException("Invalid release metadata");
+  if(r.Url!=Product.Origin+"/api/download/windows" || r.Size is<100000 or>200000000 || !Regex.IsMatch(r.Sha256??"","^[a-f0-9]{64}$"))throw new InvalidDataException("Invalid release metadata");
   return Parse(r.Version)>Parse(current);
  }
 }
