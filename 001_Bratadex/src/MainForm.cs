@@ -83,7 +83,7 @@ internal sealed class MainForm : Form
             var area = Screen.FromControl(this).WorkingArea;
             // The window is scaled from 96-DPI design units and clamped to the screen's working
             // area. At 144 DPI it asks for 1260×930, minus margins on small screens.
-            ClientSize = new(Math.Min((int)(840 * DeviceDpi / 96f), area.Width - 64), Math.Min((int)(620 * DeviceDpi / 96f), area.Height - 90));
+            ClientSize = new(Math.Min((int)(840 * CurrentAutoScaleDimensions.Width / 96f), area.Width - 64), Math.Min((int)(620 * CurrentAutoScaleDimensions.Height / 96f), area.Height - 90));
             Render(); await Run(async () =>
             {
                 if (tokens is not null)
@@ -168,7 +168,7 @@ internal sealed class MainForm : Form
                     if (status.State != "Disconnected" || status.Error is not null) { notice = T("Сначала отключите VPN. Служба должна подтвердить отключение.", "Disconnect VPN first. The service must confirm disconnection."); break; }
                     // The verification result stays in scope while the installer starts. quitting
                     // is set before Close so OnClosing lets the window go.
-                    try { using (var _ = Updater.Verify(updatePath, update)) { Process.Start(new ProcessStartInfo(updatePath) { UseShellExecute = true }); quitting = true; poll.Stop(); clock.Stop(); tray.Visible = false; Close(); } } catch { updateState = "failed"; } break;
+                    try { using (var _ = Updater.Verify(updatePath, update)) { Process.Start(Shell(updatePath)); quitting = true; poll.Stop(); clock.Stop(); tray.Visible = false; Close(); } } catch { updateState = "failed"; } break;
                 case "register": await Open("/register"); break;
                 case "tray": Save(prefs with { Tray = !prefs.Tray }); break;
                 case "passwordlogin":
@@ -382,9 +382,13 @@ internal sealed class MainForm : Form
     }
     static Task Open(string path)
     {
-        Process.Start(new ProcessStartInfo("https://portal.example" + path) { UseShellExecute = true });
+        Process.Start(Shell(Product.Origin + path));
         return Task.CompletedTask;
     }
+    /// <summary>
+    /// Windows hands a URL or a file to the desktop through the shell; Mono cannot, so xdg-open does.
+    /// </summary>
+    static ProcessStartInfo Shell(string target) => Type.GetType("Mono.Runtime") is null ? new(target) { UseShellExecute = true } : new("xdg-open", "\"" + target + "\"");
     void Recheck()
     {
         // BeginInvoke needs a live handle.

@@ -4,7 +4,10 @@ namespace Bratadex;
 
 public static class Product
 {
-    public const string Origin = "https://portal.example";
+    /// <summary>
+    /// The portal; BRATADEX_ORIGIN points the program at another one, such as a stand-in on this machine.
+    /// </summary>
+    public static string Origin => Environment.GetEnvironmentVariable("BRATADEX_ORIGIN") ?? "https://portal.example";
     public const string Version = "0.1.0-beta.7";
     public const string Pipe = "Bratadex.Broker.v1";
     public const string Service = "BratadexBroker";
