@@ -19,13 +19,17 @@ public sealed class Portal : IDisposable
     const long Lifetime = 3600;
     readonly Data data;
     readonly HttpListener listener = new();
-    readonly Dictionary<string, Session> sessions = [];
+    readonly Dictionary<string, Session> sessions;
+    readonly string saved;
     readonly Dictionary<string, long> paid = [];
     readonly byte[] installer = new byte[150000];
 
     public Portal(string dataPath)
     {
         data = JsonSerializer.Deserialize<Data>(File.ReadAllBytes(dataPath), Product.Json)!;
+        // Sessions outlive a restart, as a portal's do, so a client stays signed in.
+        saved = dataPath + ".sessions";
+        sessions = File.Exists(saved) ? JsonSerializer.Deserialize<Dictionary<string, Session>>(File.ReadAllBytes(saved), Product.Json)! : [];
         using (var random = RandomNumberGenerator.Create()) random.GetBytes(installer);
         listener.Prefixes.Add(Product.Origin + "/");
     }
@@ -61,7 +65,11 @@ public sealed class Portal : IDisposable
                 using var body = JsonDocument.Parse(context.Request.InputStream);
                 var bearer = context.Request.Headers["Authorization"] is { } header && header.StartsWith("Bearer ") ? header.Substring(7) : null;
                 object reply;
-                lock (sessions) reply = Desktop(body.RootElement, bearer);
+                lock (sessions)
+                {
+                    reply = Desktop(body.RootElement, bearer);
+                    File.WriteAllBytes(saved, JsonSerializer.SerializeToUtf8Bytes(sessions, Product.Json));
+                }
                 Send(context, 200, "application/json", JsonSerializer.SerializeToUtf8Bytes(reply, Product.Json));
             }
             else if (path == "/api/updates/windows")
