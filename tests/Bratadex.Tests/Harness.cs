@@ -36,8 +36,7 @@ public abstract class Harness : IDisposable
         // while its reader still runs, and the next socket to get that descriptor loses data: one
         // handler that stays keeps it open.
         NetworkChange.NetworkAddressChanged += (_, _) => { };
-        var probe = new TcpListener(IPAddress.Loopback, 0);
-        probe.Start(); var port = ((IPEndPoint)probe.LocalEndpoint).Port; probe.Stop();
+        var port = FreePort();
         Environment.SetEnvironmentVariable("BRATADEX_ORIGIN", $"http://localhost:{port}");
         Environment.SetEnvironmentVariable("BRATADEX_UPDATES", $"http://localhost:{port}");
         // xdg-open hands URLs to $BROWSER: here, a script that notes them.
@@ -48,6 +47,13 @@ public abstract class Harness : IDisposable
         var portal = new Portal(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "portal.json"));
         portal.Start();
         return portal;
+    }
+
+    internal static int FreePort()
+    {
+        var probe = new TcpListener(IPAddress.Loopback, 0);
+        probe.Start(); var port = ((IPEndPoint)probe.LocalEndpoint).Port; probe.Stop();
+        return port;
     }
 
     internal static long Now => DateTimeOffset.UtcNow.ToUnixTimeSeconds();

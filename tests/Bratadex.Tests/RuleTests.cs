@@ -1,5 +1,4 @@
 using System.Net;
-using System.Net.Sockets;
 using System.Text;
 using Xunit;
 
@@ -73,8 +72,7 @@ public sealed class RuleTests : Harness
     [InlineData(200, "application/json", null, "INVALID_RESPONSE")]
     public void ApiTurnsWhatAServerAnswersIntoACode(int status, string type, string? body, string code)
     {
-        var probe = new TcpListener(IPAddress.Loopback, 0);
-        probe.Start(); var port = ((IPEndPoint)probe.LocalEndpoint).Port; probe.Stop();
+        var port = FreePort();
         using var server = new HttpListener();
         server.Prefixes.Add($"http://localhost:{port}/");
         server.Start();
