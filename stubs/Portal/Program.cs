@@ -23,6 +23,7 @@ public sealed class Portal : IDisposable
     readonly string saved;
     readonly Dictionary<string, long> paid = [];
     readonly byte[] installer = new byte[150000];
+    readonly string installerHash;
 
     public Portal(string dataPath)
     {
@@ -31,6 +32,7 @@ public sealed class Portal : IDisposable
         saved = dataPath + ".sessions";
         sessions = File.Exists(saved) ? JsonSerializer.Deserialize<Dictionary<string, Session>>(File.ReadAllBytes(saved), Product.Json)! : [];
         using (var random = RandomNumberGenerator.Create()) random.GetBytes(installer);
+        installerHash = Convert.ToHexString(SHA256.HashData(installer)).ToLowerInvariant();
         listener.Prefixes.Add(Product.Origin + "/");
     }
 
@@ -74,7 +76,7 @@ public sealed class Portal : IDisposable
             }
             else if (path == "/api/updates/windows")
             {
-                var release = new UpdateRelease("0.1.0-beta.8", Product.Origin + "/api/download/windows", installer.Length, Convert.ToHexString(SHA256.HashData(installer)).ToLowerInvariant());
+                var release = new UpdateRelease("0.1.0-beta.8", Product.Origin + "/api/download/windows", installer.Length, installerHash);
                 Send(context, 200, "application/json", JsonSerializer.SerializeToUtf8Bytes(release, Product.Json));
             }
             else if (path == "/api/download/windows") Send(context, 200, "application/octet-stream", installer);
