@@ -117,6 +117,8 @@ public sealed class JobTests : Harness
         Click(form, "power");
         Assert.StartsWith("Доступ закончился", Notice(form));
         Assert.Equal("Disconnected", Wait(() => BrokerClient.Send(new Command("status"))).State);
+        // A tunnel that is up but not yet confirmed never reads as disconnected.
+        Assert.DoesNotContain(Design.Scene.Build(new Design.View(State: "Connected")), n => n.Text == "Отключено");
     }
 
     [Fact]

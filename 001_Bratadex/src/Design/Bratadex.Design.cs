@@ -69,7 +69,7 @@ public static class Scene
         if (v.Page == "home")
         {
             Box(x, 123, w, 298);
-            var state = connected ? T("Подключено", "Connected") : v.State switch { "Connecting" => T("Подключение…", "Connecting…"), "Disconnecting" => T("Отключение…", "Disconnecting…"), "Error" => T("Не удалось подключиться", "Connection needs attention"), _ => T("Отключено", "Disconnected") };
+            var state = connected ? T("Подключено", "Connected") : v.State switch { "Connecting" or "Connected" => T("Подключение…", "Connecting…"), "Disconnecting" => T("Отключение…", "Disconnecting…"), "Error" => T("Не удалось подключиться", "Connection needs attention"), _ => T("Отключено", "Disconnected") };
             var stateColor = connected ? Mint : v.State == "Error" ? Amber : Muted;
             n.Add(new("dot", x + 22, 143, 7, 7, "", stateColor, "", 14));
             Text(T("СОСТОЯНИЕ VPN", "VPN STATUS"), x + 37, 136, w - 59, 24, 10, Muted, true);
