@@ -65,10 +65,10 @@ internal sealed class MainForm : Form
     public MainForm()
     {
         Text = "Bratadex"; AutoScaleMode = AutoScaleMode.Dpi; ClientSize = new(840, 620); MinimumSize = new(660, 520);
-        StartPosition = FormStartPosition.CenterScreen; BackColor = PaintScene.ColorOf("#0C1019"); Icon = Icon.ExtractAssociatedIcon(Application.ExecutablePath)!;
+        StartPosition = FormStartPosition.CenterScreen; BackColor = PaintScene.ColorOf(Scene.Background); Icon = Icon.ExtractAssociatedIcon(Application.ExecutablePath)!;
         Controls.Add(surface); surface.Action += Dispatch;
         tray.Icon = Icon; tray.Visible = true;
-        var menu = new ContextMenuStrip { BackColor = PaintScene.ColorOf("#101521"), ForeColor = PaintScene.ColorOf("#F1F5FC") };
+        var menu = new ContextMenuStrip { BackColor = PaintScene.ColorOf(Scene.Sidebar), ForeColor = PaintScene.ColorOf(Scene.White) };
         menu.Items.AddRange([trayOpen, trayStatus, new ToolStripSeparator(), trayConnect, trayDisconnect, new ToolStripSeparator(), trayExit]);
         tray.ContextMenuStrip = menu;
         trayOpen.Click += (_, _) => OpenWindow();
@@ -146,7 +146,7 @@ internal sealed class MainForm : Form
                     surface.Code.Clear();
                     // The code box is cleared before the exchange, so a failed exchange needs the
                     // code to be typed again.
-                    tokens = await api.Call<Tokens>(new { action = "exchange", code, version = "0.1.0-beta.7" });
+                    tokens = await api.Call<Tokens>(new { action = "exchange", code, version = Product.Version });
                     LocalData.SaveTokens(tokens); LocalData.Log("LOGIN_OK");
                     await LoadAccount(); page = "home"; break;
                 case "power": if (Active) await Disconnect(); else await Connect(); break;
@@ -175,7 +175,7 @@ internal sealed class MainForm : Form
                     // The password box is cleared before the request is sent, whether or not
                     // sign-in succeeds.
                     var password = surface.Password.Text; surface.Password.Clear();
-                    var result = await api.Call<Tokens>(new { action = "password", login = surface.Username.Text.Trim(), password, version = "0.1.0-beta.7", installation = LocalData.Installation() });
+                    var result = await api.Call<Tokens>(new { action = "password", login = surface.Username.Text.Trim(), password, version = Product.Version, installation = LocalData.Installation() });
                     tokens = result; password = "";
                     LocalData.SaveTokens(tokens); LocalData.Log("LOGIN_OK");
                     await LoadAccount(); page = "home"; break;
@@ -322,7 +322,7 @@ internal sealed class MainForm : Form
         var view = new Bratadex.Design.View(page, prefs.Language, displayState, tokens is not null, subscription?.CanConnect == true,
             subscription?.Info?.ExpiresAt is { } expires ? $"{DateTimeOffset.FromUnixTimeSeconds(expires).UtcDateTime:dd.MM.yyyy HH:mm} UTC" : "",
             prefs.ServerId ?? "", list.Servers.Select(s => new Design.Location(s.Id, s.Name, s.Country, Online(s))).ToArray(), busy, notice,
-            Confirmed ? TimeSpan.FromSeconds(Math.Max(0, Now - tunnel.Started)).ToString(@"hh\:mm\:ss") : "", prefs.StartWithWindows, prefs.Tray, "0.1.0-beta.7", serverPage,
+            Confirmed ? TimeSpan.FromSeconds(Math.Max(0, Now - tunnel.Started)).ToString(@"hh\:mm\:ss") : "", prefs.StartWithWindows, prefs.Tray, Product.Version, serverPage,
             Environment.MachineName + " · Windows", Confirmed, codeLogin, subscription?.Info?.Status ?? "unknown", subscription?.Info?.RemainingDays ?? 0,
             updateState, update?.Version ?? "");
         surface.Apply(view);

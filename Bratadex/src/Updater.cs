@@ -46,7 +46,7 @@ internal static class Updater
                 Product.Json) ?? throw new InvalidDataException();
             // A release no newer than the running build yields null, so callers treat "no update"
             // and "same version" alike.
-            return UpdatePolicy.Newer(release, "0.1.0-beta.7")
+            return UpdatePolicy.Newer(release, Product.Version)
                 ? release
                 : null;
         } finally {
@@ -61,7 +61,7 @@ internal static class Updater
     {
         // The version is checked again here, so a release record that did not pass through Check
         // is still refused.
-        if (!UpdatePolicy.Newer(release, "0.1.0-beta.7")) {
+        if (!UpdatePolicy.Newer(release, Product.Version)) {
             throw new InvalidDataException();
         }
 

@@ -18,7 +18,7 @@ public sealed record View(
     string Duration = "",
     bool Startup = false,
     bool Tray = true,
-    string Version = "0.1.0-beta.7",
+    string Version = Product.Version,
     int ServerPage = 0,
     string Device = "Windows",
     bool Confirmed = false,
