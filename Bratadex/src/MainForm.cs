@@ -158,10 +158,10 @@ internal sealed class MainForm : Form
                 case "logout": await Logout(); break;
                 case "downloadupdate":
                     if (update is null) return;
-                    var release = update; updateState = "downloading"; Render();
+                    updateState = "downloading"; Render();
                     // A failed download only marks the update failed and never reaches Run's error
                     // handling.
-                    try { updatePath = await Updater.Download(release); updateState = "ready"; } catch { updateState = "failed"; } break;
+                    try { updatePath = await Updater.Download(update); updateState = "ready"; } catch { updateState = "failed"; } break;
                 // Installing requires the service to report Disconnected with no error. A local
                 // guess about the state is not enough.
                 case "installupdate": if (update is null || updatePath.Length == 0) return; var status = await BrokerClient.Send(new Command("status"));
@@ -175,8 +175,8 @@ internal sealed class MainForm : Form
                     // The password box is cleared before the request is sent, whether or not
                     // sign-in succeeds.
                     var password = surface.Password.Text; surface.Password.Clear();
-                    var result = await api.Call<Tokens>(new { action = "password", login = surface.Username.Text.Trim(), password, version = Product.Version, installation = LocalData.Installation() });
-                    tokens = result; password = "";
+                    tokens = await api.Call<Tokens>(new { action = "password", login = surface.Username.Text.Trim(), password, version = Product.Version, installation = LocalData.Installation() });
+                    password = "";
                     LocalData.SaveTokens(tokens); LocalData.Log("LOGIN_OK");
                     await LoadAccount(); page = "home"; break;
                 case "diagnostics":
