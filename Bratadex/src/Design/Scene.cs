@@ -62,9 +62,9 @@ public static class Scene
         // "connected" additionally needs Confirmed, so an unverified "Connected" state is shown
         // with the checking text instead of a session timer.
         bool active = v.State is "Connecting" or "Connected" or "Disconnecting", connected = v.State == "Connected" && v.Confirmed;
-        // A null server list is treated as empty. "best" is only the server whose Id matches
+        // A null server list is treated as empty. "current" is only the server whose Id matches
         // ServerId, or null when none matches.
-        var servers = v.Servers ?? []; var best = servers.FirstOrDefault(Current);
+        var servers = v.Servers ?? []; var current = servers.FirstOrDefault(Current);
 
         if (v.Page == "home")
         {
@@ -77,7 +77,7 @@ public static class Scene
             // The power control is highlighted when it can act: stopping an active tunnel, sending
             // a guest to sign in, or starting with access on an online current server. A missing
             // current server counts as offline.
-            bool primary = !v.Busy && (active || !v.SignedIn || v.Access && (best?.Online ?? false));
+            bool primary = !v.Busy && (active || !v.SignedIn || v.Access && (current?.Online ?? false));
             // A guest gets the "signin" id instead of "power", so the same control leads to the
             // sign-in flow.
             n.Add(new("power", x + w / 2 - 60, 222, 120, 120, "", connected ? Mint : (active ? "#5B368D" : Dark), connected ? Background : Mint, 14, v.SignedIn ? "power" : "signin", primary));
@@ -86,7 +86,7 @@ public static class Scene
             Text(connected ? T("Сессия ", "Session ") + v.Duration : active ? T("Проверяем защищённое соединение", "Verifying your secure connection") : v.State == "Error" ? T("Защита трафика не подтверждена", "Traffic protection is unconfirmed") : T("VPN сейчас не защищает ваш трафик", "Your traffic is not protected by VPN"), x + 16, 394, w - 32, 22, 12, Muted, align: "center");
             // The location button stays disabled during a connection or while busy, so the server
             // cannot change under a live tunnel.
-            n.Add(new("button", x, 434, w, 52, best == null ? T("Серверы пока недоступны", "No servers available yet") : best.Name + " · " + best.Country + (best.Online ? "" : " · Offline"), Card, White, 14, "locations", !active && !v.Busy, true));
+            n.Add(new("button", x, 434, w, 52, current == null ? T("Серверы пока недоступны", "No servers available yet") : current.Name + " · " + current.Country + (current.Online ? "" : " · Offline"), Card, White, 14, "locations", !active && !v.Busy, true));
             if (v.SignedIn)
             {
                 Box(x, 496, w, 57);
