@@ -11,7 +11,7 @@ namespace Bratadex.Design;
 public static class Scene
 {
     public const string Background = "#0C1019", Sidebar = "#101521", Card = "#171F2D", Border = "#293448", White = "#F1F5FC";
-    public const string Muted = "#97A6BD", Mint = "#C4A7FF", Dark = "#362254", Amber = "#F0C58A";
+    public const string Muted = "#97A6BD", Lavender = "#C4A7FF", Dark = "#362254", Amber = "#F0C58A";
 
     public static List<Node> Build(View v, float width = 840, float height = 620)
     {
@@ -23,7 +23,7 @@ public static class Scene
         // The positional arguments must follow the Node record's order: kind, bounds, text, fill,
         // ink, size, id, enabled, and a final flag used for bold, selection or on state.
         void Text(string text, float x, float y, float w, float h = 24, float size = 14, string ink = White, bool bold = false, string align = "left") => n.Add(new("text", x, y, w, h, text, "", ink, size, "", true, bold, align));
-        void Btn(string id, string text, float x, float y, float w, float h = 42, bool enabled = true, bool primary = false) => n.Add(new("button", x, y, w, h, text, primary ? Mint : Card, primary ? Background : White, 14, id, enabled, true));
+        void Btn(string id, string text, float x, float y, float w, float h = 42, bool enabled = true, bool primary = false) => n.Add(new("button", x, y, w, h, text, primary ? Lavender : Card, primary ? Background : White, 14, id, enabled, true));
         bool Current(Location s) => s.Id == v.ServerId;
         // Draws a settings row whose switch is disabled while Busy; the on state drives both the
         // switch color and its last flag.
@@ -32,12 +32,12 @@ public static class Scene
             Box(x, y, w, 68);
             Text(name, x + 18, y + 9, w - 112, 25, 15, White, true);
             Text(hint, x + 18, y + 36, w - 112, 25, 11, Muted);
-            n.Add(new("toggle", x + w - 76, y + 18, 56, 32, name, on ? Mint : Border, Background, 14, id, !v.Busy, on));
+            n.Add(new("toggle", x + w - 76, y + 18, 56, 32, name, on ? Lavender : Border, Background, 14, id, !v.Busy, on));
         }
 
         Box(0, 0, width, height, Background);
         n.Add(new("rect", 0, 0, sidebar, height, "", Sidebar, "", 14, "", true));
-        Text("Bratadex", 25, 27, 135, 40, 30, Mint, true);
+        Text("Bratadex", 25, 27, 135, 40, 30, Lavender, true);
         Text(T("Stay beyond limits.", "Stay beyond limits."), 25, 75, 142, 24, 12, Muted);
         var navigation = new[]
         {
@@ -45,11 +45,11 @@ public static class Scene
             ("account", T("Аккаунт", "Account")), ("settings", T("Настройки", "Settings"))
         };
         // Navigation rows are 52 px apart starting at 132; the current page gets the highlight
-        // fill, mint ink and its selected flag set.
+        // fill, lavender ink and its selected flag set.
         for (int i = 0; i < navigation.Length; i++)
-            n.Add(new("button", 14, 132 + i * 52, 146, 44, navigation[i].Item2, v.Page == navigation[i].Item1 ? "#302144" : Sidebar, v.Page == navigation[i].Item1 ? Mint : Muted, 14, "nav:" + navigation[i].Item1, true, v.Page == navigation[i].Item1));
+            n.Add(new("button", 14, 132 + i * 52, 146, 44, navigation[i].Item2, v.Page == navigation[i].Item1 ? "#302144" : Sidebar, v.Page == navigation[i].Item1 ? Lavender : Muted, 14, "nav:" + navigation[i].Item1, true, v.Page == navigation[i].Item1));
         Box(16, height - 123, 142, 64, "#192330");
-        n.Add(new("dot", 28, height - 102, 7, 7, "", v.SignedIn ? Mint : Muted, "", 14));
+        n.Add(new("dot", 28, height - 102, 7, 7, "", v.SignedIn ? Lavender : Muted, "", 14));
         Text(v.SignedIn ? T("Вы вошли", "Signed in") : T("Гость", "Guest"), 42, height - 109, 104, 20, 11, White, true);
         Text(v.Access ? T("Доступ активен", "Access active") : T("Личный аккаунт", "Your account"), 28, height - 84, 120, 20, 11, Muted);
         Text("BRATADEX  /  WINDOWS", 24, height - 40, 145, 20, 9, Muted, true);
@@ -70,7 +70,7 @@ public static class Scene
         {
             Box(x, 123, w, 298);
             var state = connected ? T("Подключено", "Connected") : v.State switch { "Connecting" or "Connected" => T("Подключение…", "Connecting…"), "Disconnecting" => T("Отключение…", "Disconnecting…"), "Error" => T("Не удалось подключиться", "Connection needs attention"), _ => T("Отключено", "Disconnected") };
-            var stateColor = connected ? Mint : v.State == "Error" ? Amber : Muted;
+            var stateColor = connected ? Lavender : v.State == "Error" ? Amber : Muted;
             n.Add(new("dot", x + 22, 143, 7, 7, "", stateColor, "", 14));
             Text(T("СОСТОЯНИЕ VPN", "VPN STATUS"), x + 37, 136, w - 59, 24, 10, Muted, true);
             Text(state, x + 12, 171, w - 24, 38, 25, stateColor, true, "center");
@@ -80,7 +80,7 @@ public static class Scene
             bool primary = !v.Busy && (active || !v.SignedIn || v.Access && (current?.Online ?? false));
             // A guest gets the "signin" id instead of "power", so the same control leads to the
             // sign-in flow.
-            n.Add(new("power", x + w / 2 - 60, 222, 120, 120, "", connected ? Mint : (active ? "#5B368D" : Dark), connected ? Background : Mint, 14, v.SignedIn ? "power" : "signin", primary));
+            n.Add(new("power", x + w / 2 - 60, 222, 120, 120, "", connected ? Lavender : (active ? "#5B368D" : Dark), connected ? Background : Lavender, 14, v.SignedIn ? "power" : "signin", primary));
 
             Text(active ? T("Отключить", "Disconnect") : v.SignedIn ? T("Подключить", "Connect") : T("Войти и подключиться", "Sign in to connect"), x + 16, 356, w - 32, 27, 16, White, true, "center");
             Text(connected ? T("Сессия ", "Session ") + v.Duration : active ? T("Проверяем защищённое соединение", "Verifying your secure connection") : v.State == "Error" ? T("Защита трафика не подтверждена", "Traffic protection is unconfirmed") : T("VPN сейчас не защищает ваш трафик", "Your traffic is not protected by VPN"), x + 16, 394, w - 32, 22, 12, Muted, align: "center");
@@ -92,7 +92,7 @@ public static class Scene
                 Box(x, 496, w, 57);
                 // Any subscription status other than active, expired or none is shown as
                 // unavailable.
-                Text(v.SubscriptionStatus == "active" ? $"{v.RemainingDays} " + T("дн. осталось", "days remaining") : v.SubscriptionStatus == "expired" ? T("Подписка истекла", "Subscription expired") : v.SubscriptionStatus == "none" ? T("Нет подписки", "No subscription") : T("Подписка недоступна", "Subscription unavailable"), x + 16, 503, w - 32, 22, 14, v.SubscriptionStatus == "active" ? Mint : Muted, true);
+                Text(v.SubscriptionStatus == "active" ? $"{v.RemainingDays} " + T("дн. осталось", "days remaining") : v.SubscriptionStatus == "expired" ? T("Подписка истекла", "Subscription expired") : v.SubscriptionStatus == "none" ? T("Нет подписки", "No subscription") : T("Подписка недоступна", "Subscription unavailable"), x + 16, 503, w - 32, 22, 14, v.SubscriptionStatus == "active" ? Lavender : Muted, true);
                 // An empty Until string switches to the pointer toward the Account page instead of
                 // an expiry line.
                 Text(v.Until.Length > 0 ? T("Окончание: ", "Expires: ") + v.Until : T("Управление в разделе «Аккаунт»", "Manage in Account"), x + 16, 528, w - 32, 20, 11, Muted);
@@ -122,7 +122,7 @@ public static class Scene
                 {
                     var server = servers[page * 4 + i]; float y = 165 + i * 82;
                     Box(x, y, w, 72, server.Id == v.ServerId ? "#302144" : Card);
-                    Text(server.Country, x + 18, y + 10, w - 153, 20, 11, server.Online ? Mint : Muted, true);
+                    Text(server.Country, x + 18, y + 10, w - 153, 20, 11, server.Online ? Lavender : Muted, true);
                     Text(server.Name, x + 18, y + 32, w - 153, 27, 16, White, true);
                     Btn($"server:{server.Id}", server.Online ? server.Id == v.ServerId ? T("Выбран", "Selected") : T("Выбрать", "Select") : "Offline", x + w - 113, y + 17, 97, 38, server.Online && !active && !v.Busy, server.Id == v.ServerId);
                 }
@@ -160,7 +160,7 @@ public static class Scene
         {
             Box(x, 133, w, 195);
             Text(T("ВАША ПОДПИСКА", "YOUR SUBSCRIPTION"), x + 22, 151, w - 44, 22, 10, Muted, true);
-            Text(v.SubscriptionStatus == "active" ? "Bratadex Premium" : v.SubscriptionStatus == "expired" ? T("Подписка истекла", "Subscription expired") : v.SubscriptionStatus == "none" ? T("Нет активной подписки", "No active subscription") : T("Не удалось загрузить подписку", "Subscription unavailable"), x + 22, 186, w - 44, 36, 22, v.SubscriptionStatus == "active" ? Mint : Amber, true);
+            Text(v.SubscriptionStatus == "active" ? "Bratadex Premium" : v.SubscriptionStatus == "expired" ? T("Подписка истекла", "Subscription expired") : v.SubscriptionStatus == "none" ? T("Нет активной подписки", "No active subscription") : T("Не удалось загрузить подписку", "Subscription unavailable"), x + 22, 186, w - 44, 36, 22, v.SubscriptionStatus == "active" ? Lavender : Amber, true);
             // Active subscriptions with seven or fewer remaining days are drawn in amber as a
             // warning.
             Text(v.SubscriptionStatus == "active" ? $"{v.RemainingDays} " + T("дн. осталось · Активна", "days remaining · Active") : v.SubscriptionStatus == "expired" ? T("Продлите доступ в личном кабинете", "Extend access in your account") : T("Обновить данные можно через список серверов", "Refresh account data from Locations"), x + 22, 232, w - 44, 26, 14, v.SubscriptionStatus == "active" && v.RemainingDays <= 7 ? Amber : Muted);
@@ -196,7 +196,7 @@ public static class Scene
         else if (v.Notice.Length == 0 && v.UpdateState is "available" or "ready" or "downloading")
         {
             Box(x, height - 57, w, 44, Dark);
-            Text("Bratadex " + v.UpdateVersion, x + 12, height - 49, w - 258, 28, 12, Mint, true);
+            Text("Bratadex " + v.UpdateVersion, x + 12, height - 49, w - 258, 28, 12, Lavender, true);
             // Download stays disabled during "downloading", and the button switches to install
             // once the state is "ready".
             Btn(v.UpdateState == "ready" ? "installupdate" : "downloadupdate", v.UpdateState == "ready" ? T("Установить", "Install") : T("Загрузить", "Download"), x + w - 237, height - 51, 146, 32, !v.Busy && v.UpdateState != "downloading", true);
