@@ -190,10 +190,9 @@ public static class Scene
         }
 
         // The notice and update banners share the bottom strip, and a non-empty notice always
-        // wins. The "is ... or ..." pattern binds only to UpdateState, and the Length check
-        // repeats what the else already guarantees.
+        // wins.
         if (v.Notice.Length > 0) { Box(x, height - 57, w, 44, "#372E27"); Text(v.Notice, x + 12, height - 51, w - 24, 34, 11, Amber); }
-        else if (v.Notice.Length == 0 && v.UpdateState is "available" or "ready" or "downloading")
+        else if (v.UpdateState is "available" or "ready" or "downloading")
         {
             Box(x, height - 57, w, 44, Dark);
             Text("Bratadex " + v.UpdateVersion, x + 12, height - 49, w - 258, 28, 12, Lavender, true);
